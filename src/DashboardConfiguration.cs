@@ -13,7 +13,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
 		#region Initializations
 		private const string ResourceLibraryNameString = "ResourceLibraryName";        
 		private const string QueryBuilderString = "QueryBuilder";
-    private const string DefaultQueryBuilder = "BrariVan.Core.Dashboard.DashboardImpl.SQLQueryBuilder";
+    private const string DefaultQueryBuilder = "BrariVan.Business.Dashboard.DashboardImpl.SQLQueryBuilder";
 		#endregion
 
 		#region Properties

@@ -1,12 +1,12 @@
 using System;
 using System.Data;
+using System.Diagnostics;
 
 using BrariVan.Framework.ErrorHandling;
 using BrariVan.Framework.Component;
 using BrariVan.Core.BOM;
 using BrariVan.Core.Configuration;
 using BrariVan.Core.Credential;
-using BrariVan.Core.BOM.AdminTool;
 using BrariVan.Core.BOM.Common;
 using BrariVan.Core.BOM.Dashboard;
 using BrariVan.Core.DAO;
@@ -14,6 +14,7 @@ using BrariVan.Core.DataAccess;
 using BrariVan.Core.SessionManagement;
 using BrariVan.Core.Security;
 using BrariVan.Utility.Common;
+using Logging = BrariVan.Utility.Common.Logging;
 
 namespace BrariVan.Business.Dashboard.DashboardImpl
 {
@@ -677,10 +678,6 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                 {
                     if (!_interceptorClassInitialized)
                     {
-                        // The flag is set before the configuration is read, so if reading fails
-                        // the exception reaches only the first caller; every later call skips this
-                        // block and silently falls back to the base interceptor.
-                        _interceptorClassInitialized = true;
                         try
                         {
                             interceptorClassName = null;
@@ -697,6 +694,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                                     throw new DashboardException(ErrorCode.ComponentInitializationError,
                                         "Service Interceptor type: " + interceptorClassName);
                             }
+                            _interceptorClassInitialized = true;
 
                         }
                         catch (BaseException ex)
