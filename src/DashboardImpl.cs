@@ -444,7 +444,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
       }
       catch (Exception e)
       {
-        new DashboardException(e, DashboardErrorCode.DimensionValuesError);
+        throw new DashboardException(e, DashboardErrorCode.DimensionValuesError);
       }
     }
 

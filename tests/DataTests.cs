@@ -86,6 +86,8 @@ namespace BrariVan.Business.Dashboard.Tests
             {
                 dashboard.LoadValuesForDimension(session, respons);
                 dashboard.LoadValuesForDimension(session, priority);
+                Assert.StartsWith("DimensionValuesError", Assert.Throws<DashboardException>(() => dashboard.LoadValuesForDimension(session,
+                    new BaseDimension { FieldName = "NoSuchField", DashboardViewDefinition = view })).Message);
             }
 
             Assert.Equal(technicians.Distinct().Select(t => t ?? (object)DBNull.Value).Append("(me)"), respons.Values.Cast<object>());
