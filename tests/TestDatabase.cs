@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
-using BrariVan.Business.Dashboard;
 using BrariVan.Business.Dashboard.DashboardImpl;
 using BrariVan.Core.Configuration;
 using BrariVan.Core.Credential;
