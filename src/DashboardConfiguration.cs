@@ -19,6 +19,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
 		#region Properties
     private string _resourceLibraryName;
     private string _queryBuilderImplementer = null;
+    private string _queryBuilderDialect = null;
 
     public string ResourceLibraryName
 		{
@@ -58,8 +59,9 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
     /// <returns>string: Full name of the query builder implementer for the input dialect.</returns>
     public string GetQueryBuilderImplementer(string dialect)
 		{        
-      if (String.IsNullOrEmpty(_queryBuilderImplementer))
+      if (String.IsNullOrEmpty(_queryBuilderImplementer) || _queryBuilderDialect != dialect)
       {
+        _queryBuilderDialect = dialect;
         _queryBuilderImplementer = Dashboard.Configuration.GetAttributeValue(QueryBuilderString, dialect);
 
         if (String.IsNullOrEmpty(_queryBuilderImplementer))

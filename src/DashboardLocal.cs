@@ -517,10 +517,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
         private DashboardImpl GetImplementationInstance()
         {
             DashboardImpl impl = null;
-            // strType keeps this default for every call except the one that runs the first-time
-            // block, so only that first implementation instance is tagged with the configured
-            // strategy type.
-            InstanceCreationStrategyType strType = InstanceCreationStrategyType.AlwaysCreateInstance;
+            InstanceCreationStrategyType strType = Dashboard.ConfigurationManager.DeploymentSpec.InstanceCreationStrategy;
 
             // First time thru, determine configured implementation class and creation strategy
             if (!IsCreationStrategyInitialized)

@@ -23,6 +23,10 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                 assemblyQualifiedName = GetQueryBuilderImplementer(dashboardConfiguration);
                 Type dashboardType = Type.GetType(assemblyQualifiedName);
                 queryBuilder = (QueryBuilder)Activator.CreateInstance(dashboardType);
+                if (queryBuilder == null)
+                {
+                    throw new DashboardException(DashboardErrorCode.FailToCreateQueryBuilder, assemblyQualifiedName);
+                }
                 return queryBuilder;
             }
             catch (DashboardException)
@@ -32,13 +36,6 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
             catch (Exception ex)
             {
                 throw new DashboardException(ex, DashboardErrorCode.FailToCreateQueryBuilder, assemblyQualifiedName);
-            }
-            finally
-            {                
-                if (queryBuilder == null)
-                {
-                    throw new DashboardException(DashboardErrorCode.FailToCreateQueryBuilder, assemblyQualifiedName);
-                }
             }
         }
         

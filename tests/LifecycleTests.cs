@@ -8,6 +8,7 @@ using Xunit;
 using BrariVan.Business.Dashboard.DashboardImpl;
 using BrariVan.Core.BOM.Dashboard;
 using BrariVan.Core.DataAccess;
+using BrariVan.Framework.Component;
 
 namespace BrariVan.Business.Dashboard.Tests
 {
@@ -64,7 +65,11 @@ namespace BrariVan.Business.Dashboard.Tests
         {
             using (Dashboard first = TestDatabase.GetDashboard())
             using (Dashboard second = TestDatabase.GetDashboard())
-                Assert.Same(Implementation(first), Implementation(second));
+            {
+                object shared = Implementation(second);
+                Assert.Same(Implementation(first), shared);
+                Assert.Equal(InstanceCreationStrategyType.Singleton, shared.GetType().GetProperty("CreationStrategyType").GetValue(shared));
+            }
 
             Settings.Use("Deployment", "InstanceCreationStrategy", "AlwaysCreateInstance");
             using (Dashboard first = TestDatabase.GetDashboard())
@@ -116,7 +121,10 @@ namespace BrariVan.Business.Dashboard.Tests
         public void QueryBuilderIsTheOneNamedForTheDialectElseTheDefault()
         {
             Settings.Use("QueryBuilder", "SQLServer", "No.Such.QueryBuilder");
-            Assert.StartsWith("FailToCreateQueryBuilder", Assert.Throws<DashboardException>(() => LoadGridViewNames()).Message);
+            DashboardException failure = Assert.Throws<DashboardException>(() => LoadGridViewNames());
+            Assert.StartsWith("FailToCreateQueryBuilder", failure.Message);
+            Assert.NotNull(failure.InnerException);
+            Assert.Equal("BrariVan.Business.Dashboard.DashboardImpl.SQLQueryBuilder", DashboardConfiguration.Instance().GetQueryBuilderImplementer("Oracle"));
 
             Settings.Use("dialect", "Value", "Oracle");
             Assert.NotNull(LoadGridViewNames());
