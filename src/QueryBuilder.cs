@@ -122,7 +122,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     orderBy = chart.FirstGrouping.FieldName + ","; // must order by time dimension first, then measure                    
                 }
 
-                orderBy = orderBy + chart.Measure.AggregatedFieldName + DescString;
+                orderBy = orderBy + chart.Measure.FieldName + DescString;
             }
 
             if (chart.DisplayingTwoGroups())
@@ -163,7 +163,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                 
                 if (((Kpi)chart).IsTopQuery)
                 {
-                    orderBy = fields[2] + DescString; //exists order clause.override order by clause
+                    orderBy = (chart.FirstGrouping is TimeInterval ? chart.FirstGrouping.FieldName + "," : "") + fields[2] + DescString; //time dimension first, then the ratio's alias
                 }
                 
                 redefinedQuery.Append(string.Format(OneArgument, percentString));
@@ -272,7 +272,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                         {
                             orderByClause.Append(",");
                         }
-                        orderByClause.Append(measure.FieldName + DescString);
+                        orderByClause.Append(fields[2] + DescString);
                     }
 
                     subQueryMeasure = true;
@@ -356,7 +356,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     field = string.Format(AnalysisSumString, measure.AggregatedFieldName, measure.FieldName);
                     if (subQuery.Contains(field))
                     {
-                        field = measure.FieldName;
+                        field = measure.AggregatedFieldName;
                     }
 
                     if (query.Length > 0)
@@ -557,7 +557,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
 
             StringBuilder redefinedQuery = new StringBuilder(query);
 
-            if (!(query.Contains(timeSlice.ToString())))
+            if (query.IndexOf(GetTimeFitlerAlias(fieldName, timeSlice), StringComparison.CurrentCultureIgnoreCase) == -1)
             {
                 string[] timeSliceArray = Enum.GetNames(typeof(TimeSlice));
                 foreach (string timeSliceString in timeSliceArray)

@@ -81,11 +81,11 @@ namespace BrariVan.Business.Dashboard.Tests
                 .ToDictionary(g => g.Key, g => (object)(long)g.Sum(o => o.Amount)), Values(Run(limited)));
             Assert.Contains("respons = 'Jane Doe'", limited.ActiveQuery);
 
-            Chart top = Chart(AggregatedType.Sum, "Amount", "Amount");
+            Chart top = Chart(AggregatedType.Sum, "Amount", "Total");
             top.FirstGrouping = new BaseDimension { FieldName = "respons", DashboardViewDefinition = OrderView };
             top.IsTopQuery = true;
             Assert.Equal(Orders.GroupBy(o => o.Respons).Select(g => (object)(long)g.Sum(o => o.Amount)).OrderByDescending(a => a),
-                Run(top).Rows.Cast<DataRow>().Select(r => r["Amount"]));
+                Run(top).Rows.Cast<DataRow>().Select(r => r["Total"]));
 
             Chart topRatio = Chart(AggregatedType.Average, "Hours;Estimate;Ratio", "Ratio");
             topRatio.IsTopQuery = true;
@@ -138,10 +138,16 @@ namespace BrariVan.Business.Dashboard.Tests
             Run(chart);
             Assert.Contains("CreatedDate = LastQuarter", chart.ActiveQuery);
 
-            using (Dashboard dashboard = TestDatabase.GetDashboard())
-            using (DBSession session = TestDatabase.Connect())
-                Assert.Equal(Expected(TimeSlice.LastQuarter), "LastQuarter: " + string.Join(",", dashboard.GetChartDataSet(session, "LastQuarter", "CreatedDate", "TimeOrder",
-                    chart.ActiveQuery).Tables[0].Rows.Cast<DataRow>().Select(r => r["Id"])));
+            // A saved query keeps its own slice, also where the one passed is part of its name.
+            foreach ((TimeSlice saved, string passed) in new[] { (TimeSlice.LastQuarter, "LastQuarter"), (TimeSlice.SinceYesterday, "Yesterday") })
+            {
+                chart.TimePeriod = new Dashboard.TimeSlice(saved);
+                Run(chart);
+                using (Dashboard dashboard = TestDatabase.GetDashboard())
+                using (DBSession session = TestDatabase.Connect())
+                    Assert.Equal(Expected(saved), saved + ": " + string.Join(",", dashboard.GetChartDataSet(session, passed, "CreatedDate", "TimeOrder",
+                        chart.ActiveQuery).Tables[0].Rows.Cast<DataRow>().Select(r => r["Id"])));
+            }
         }
 
         /// <summary>

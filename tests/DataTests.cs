@@ -36,10 +36,11 @@ namespace BrariVan.Business.Dashboard.Tests
                 TableName = "AnalysisOrder",
                 GroupByFields = "Priority",
                 TimeDimension = "CreatedDate",
-                TimePeriod = new Dashboard.TimeSlice(TimeSlice.ThisYear)
+                TimePeriod = new Dashboard.TimeSlice(TimeSlice.ThisYear),
+                IsTopQuery = true
             };
-            analysis.Measures.Add(new Measure { AggregatedType = AggregatedType.Sum, AggregatedFieldName = "Hours", FieldName = "Hours" });
-            analysis.Measures.Add(new Measure { AggregatedType = AggregatedType.Percent, AggregatedFieldName = "Hours;Estimate;Share", FieldName = "Share" });
+            analysis.Measures.Add(new Measure { AggregatedType = AggregatedType.Sum, AggregatedFieldName = "Hours", FieldName = "WorkedHours" });
+            analysis.Measures.Add(new Measure { AggregatedType = AggregatedType.Percent, AggregatedFieldName = "Hours;Estimate;Share", FieldName = "SharePercent" });
             analysis.Measures.Add(new Measure { AggregatedType = AggregatedType.CountDistinctAverage, AggregatedFieldName = "Hours;Id;HoursPerOrder", FieldName = "HoursPerOrder" });
 
             Func<bool, Dictionary<string, string>> expected = thisYearOnly => orders.Where(o => !thisYearOnly || o.Created.Year == year).GroupBy(o => o.Priority)
