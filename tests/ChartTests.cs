@@ -13,7 +13,7 @@ using BrariVan.Utility.Filter;
 namespace BrariVan.Business.Dashboard.Tests
 {
     /// <summary>
-    /// Jobs 1 and 2: chart data sets from a chart and from a saved query, on the SQL Server stand-in.
+    /// Chart data sets from a chart and from a saved query, on the SQL Server stand-in.
     /// </summary>
     public class ChartTests
     {

@@ -7,7 +7,7 @@ using BrariVan.Core.DataAccess;
 namespace BrariVan.Business.Dashboard.Tests
 {
     /// <summary>
-    /// Jobs 5 and 6: the chart views of a technician and one chart view by id.
+    /// The chart views of a technician and one chart view by id.
     /// </summary>
     public class ChartViewTests
     {

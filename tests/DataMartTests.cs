@@ -11,7 +11,7 @@ using BrariVan.Core.ServiceManagement;
 namespace BrariVan.Business.Dashboard.Tests
 {
     /// <summary>
-    /// Jobs 10 and 11: the data mart recalculation and the DashboardMonitor cycle.
+    /// The data mart recalculation and the DashboardMonitor cycle.
     /// </summary>
     public class DataMartTests
     {

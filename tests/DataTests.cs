@@ -12,7 +12,7 @@ using BrariVan.Core.DataAccess;
 namespace BrariVan.Business.Dashboard.Tests
 {
     /// <summary>
-    /// Jobs 3, 4 and 9: analysis, drill-across and dimension values data on the SQL Server stand-in.
+    /// Analysis, drill-across and dimension values data on the SQL Server stand-in.
     /// </summary>
     public class DataTests
     {

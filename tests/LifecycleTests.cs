@@ -13,7 +13,7 @@ using BrariVan.Framework.Component;
 namespace BrariVan.Business.Dashboard.Tests
 {
     /// <summary>
-    /// Jobs 7, 8, 12 and 13: view definitions, time slices, the component's lifecycle and its query builder.
+    /// View definitions, time slices, the component's lifecycle and its query builder.
     /// </summary>
     public class LifecycleTests : IDisposable
     {
