@@ -8,7 +8,6 @@ using BrariVan.Core.BOM.Common;
 using BrariVan.Core.BOM.Security;
 using BrariVan.Core.BOM.Dashboard;
 using BrariVan.Core.Credential;
-using BrariVan.Core.DAO;
 using BrariVan.Core.DAO.Common;
 using BrariVan.Core.DAO.Dashboard;
 using BrariVan.Core.DataAccess;
@@ -218,7 +217,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
     {
       try
       {
-        return ((BaseDAO<GridView>)GridViewDAO.Instance()).Retrieve(session, id);
+        return GridViewDAO.Instance().Retrieve(session, id);
       }
       catch (DashboardException)
       {
@@ -382,7 +381,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
       {
         for (int i = 0; i < databaseDrillAcrossIds.Count; i++)
         {
-          string query = string.Format(DrillAcrossDataSQL, tableName, primaryKey, (string)databaseDrillAcrossIds[i]);
+          string query = string.Format(DrillAcrossDataSQL, tableName, primaryKey, databaseDrillAcrossIds[i]);
           DataSet partialResultDataSet = dataAccess.ExecuteSQLQueryAsDataSet(session, query, tableName);
 
           if (i == 0)

@@ -75,18 +75,18 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
             StringBuilder query = new StringBuilder(string.Format(SelectOneArgument, ReplaceNullWithSpace(chart.FirstGrouping.FieldName)));
             if (chart.DisplayingTwoGroups())
             {
-                query.AppendFormat(OneArgument, ReplaceNullWithSpace(((BaseDimension)chart.SecondGrouping).FieldName));
+                query.AppendFormat(OneArgument, ReplaceNullWithSpace(chart.SecondGrouping.FieldName));
             }
 
 			bool subQueryMeasure = (chart.Measure.AggregatedType > AggregatedType.CountDistinct);
 			if (subQueryMeasure)
 			{
-				query.Append(string.Format(SubQueryMeasureString, GetMeasureQuery(chart), ((Kpi)chart).TableName));
+				query.Append(string.Format(SubQueryMeasureString, GetMeasureQuery(chart), chart.TableName));
 			}
 			else
 			{
 				query.Append(string.Format(MeasureString, 
-					GetMeasureQuery(chart), chart.Measure.FieldName, ((Kpi)chart).TableName));
+					GetMeasureQuery(chart), chart.Measure.FieldName, chart.TableName));
 			}
 
             // Adding criteria
@@ -101,11 +101,11 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                 if (!string.IsNullOrEmpty(chart.Measure.SQLCriteria))
                 {
                     query.Append(AndString);
-                    query.Append(FilterTranslator.Instance.BuildSqlFilter(((Kpi)chart).Filter));
+                    query.Append(FilterTranslator.Instance.BuildSqlFilter(chart.Filter));
                 }
                 else
                 {
-                    query.Append(string.Format(WhereString, FilterTranslator.Instance.BuildSqlFilter(((Kpi)chart).Filter)));
+                    query.Append(string.Format(WhereString, FilterTranslator.Instance.BuildSqlFilter(chart.Filter)));
                 }
             }
 
@@ -115,7 +115,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
 
             string orderBy = "";
             
-            if (((Kpi)chart).IsTopQuery)
+            if (chart.IsTopQuery)
             {
                 if (chart.FirstGrouping is TimeInterval)
                 {
@@ -127,14 +127,14 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
 
             if (chart.DisplayingTwoGroups())
             {
-                query.Append(string.Format(OneArgument, ((BaseDimension)chart.SecondGrouping).FieldName));
+                query.Append(string.Format(OneArgument, chart.SecondGrouping.FieldName));
                 if (!subQueryMeasure)
                 {
                     if (orderBy.Length > 0)
                     {
                         orderBy += ",";
                     }
-                    orderBy += ((BaseDimension)chart.SecondGrouping).FieldName;
+                    orderBy += chart.SecondGrouping.FieldName;
                 }
             }
 
@@ -143,7 +143,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                 StringBuilder redefinedQuery = new StringBuilder(string.Format(SelectOneArgument, chart.FirstGrouping.FieldName));
                 if (chart.DisplayingTwoGroups())
                 {
-                    redefinedQuery.Append(string.Format(OneArgument, ((BaseDimension)chart.SecondGrouping).FieldName));
+                    redefinedQuery.Append(string.Format(OneArgument, chart.SecondGrouping.FieldName));
                 }
 
                 string percentString;
@@ -161,7 +161,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     percentString = string.Format(CasePercentString, fields[0], fields[1], fields[2]);
                 }
                 
-                if (((Kpi)chart).IsTopQuery)
+                if (chart.IsTopQuery)
                 {
                     orderBy = (chart.FirstGrouping is TimeInterval ? chart.FirstGrouping.FieldName + "," : "") + fields[2] + DescString; //time dimension first, then the ratio's alias
                 }
@@ -232,7 +232,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                         selectClause.Append(field);
                     }
 
-                    if (((Kpi)analysis).IsTopQuery)
+                    if (analysis.IsTopQuery)
                     {
                         if (orderByClause.Length > 0)
                         {
@@ -266,7 +266,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                         selectClause.Append(field);
                     }
                     
-                    if (((Kpi)analysis).IsTopQuery)
+                    if (analysis.IsTopQuery)
                     {                        
                         if (orderByClause.Length > 0)
                         {
@@ -289,7 +289,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
             }
 
             StringBuilder query = new StringBuilder(string.Format(SelectOneArgument, selectClause));
-            query.Append(string.Format(FromString, ((Kpi)analysis).TableName));
+            query.Append(string.Format(FromString, analysis.TableName));
 
             StringBuilder timeFilterClause = new StringBuilder();
             LimitWithTimeSlice(analysis, whereClause, timeFilterClause);
@@ -409,11 +409,11 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
 
         private void LimitWithTimeSlice(Chart chart, StringBuilder query)
         {
-            if (((Kpi)chart).TimePeriod != null && chart.FirstGrouping.DashboardViewDefinition.TimeSliceDimension != null
-                && !string.IsNullOrEmpty(((BaseDimension)chart.FirstGrouping.DashboardViewDefinition.TimeSliceDimension).FieldName))
+            if (chart.TimePeriod != null && chart.FirstGrouping.DashboardViewDefinition.TimeSliceDimension != null
+                && !string.IsNullOrEmpty(chart.FirstGrouping.DashboardViewDefinition.TimeSliceDimension.FieldName))
             {
-                string fieldAlias = ((BaseDimension)chart.FirstGrouping.DashboardViewDefinition.TimeSliceDimension).FieldName;
-                TimeSlice timeSlice = ((Kpi)chart).TimePeriod.EnumTimeSlice;
+                string fieldAlias = chart.FirstGrouping.DashboardViewDefinition.TimeSliceDimension.FieldName;
+                TimeSlice timeSlice = chart.TimePeriod.EnumTimeSlice;
                 StringBuilder timeFilter = new StringBuilder(string.Empty);
                 timeFilter.Append(GetTimeFitlerAlias(fieldAlias, timeSlice));
 
@@ -434,7 +434,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
 
         private void LimitWithTimeSlice(Analysis analysis, StringBuilder whereClause, StringBuilder query)
         {
-            if (((Kpi)analysis).TimePeriod != null)
+            if (analysis.TimePeriod != null)
             {
                 string field = analysis.TimeDimension;
                 if (string.IsNullOrEmpty(field))
@@ -443,7 +443,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     return;
                 }
 
-                TimeSlice timeSlice = ((Kpi)analysis).TimePeriod.EnumTimeSlice;
+                TimeSlice timeSlice = analysis.TimePeriod.EnumTimeSlice;
                 StringBuilder timeFilter = new StringBuilder(string.Empty);
                 timeFilter.Append(GetTimeFilter(query, field, timeSlice));
 
@@ -667,7 +667,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
         public virtual string GetDimensionValuesQuery(Dimension dimension)
         {
             string query = DimensionValueString;
-            return string.Format(query, ((BaseDimension)dimension).FieldName, ((BaseDimension)dimension).DashboardViewDefinition.TableName);
+            return string.Format(query, dimension.FieldName, dimension.DashboardViewDefinition.TableName);
         }
         
         #endregion
