@@ -339,8 +339,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
           }
         }
 
-        DataSet ds = dataAccess.ExecuteSQLQueryAsDataSet(session, query, tableName);
-        return ds;
+        return dataAccess.ExecuteSQLQueryAsDataSet(session, query, tableName);
       }
     }
 
@@ -399,8 +398,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
 
       string localizationKey = string.Format(formattingString, moduleName, fieldName);
 
-      string result = Localization.GetDefaultLocalizer().GetResourceString(localizationKey);
-      return result;
+      return Localization.GetDefaultLocalizer().GetResourceString(localizationKey);
     }
 
     private string GetTechnicianName()
@@ -617,9 +615,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
     {
       string name = "Dashboard";
       string password = ComponentEncryption.CreateComponentPassword(name);
-      ComponentName cn = new ComponentName(name, password);
-
-      return cn;
+      return new ComponentName(name, password);
     }
     #endregion security methods
 

@@ -677,8 +677,6 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     {
                         try
                         {
-                            interceptorClassName = null;
-
                             // Obtain interceptor class name from configuration
                             interceptorClassName = Dashboard.ConfigurationManager.DeploymentSpec.InterceptorClass;
                             // Obtain type corresponding to interceptor class name for future use

@@ -188,16 +188,14 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
         string[] GetParsedFields(string fieldsString)
         {
             char[] delimiter = new char[] { ';' };
-            string[] fields = fieldsString.Split(delimiter);
-            return fields;
+            return fieldsString.Split(delimiter);
         }
 
         private static string ReplaceNullWithSpace(string columnName)
         {
             List<string> itemsToReplaceNull = new List<string>() {"WORKORDERSTATUSNAME"};
-            string rst = string.Format("CASE WHEN {0} IS NOT NULL THEN {0} ELSE {1}' ' END AS {0}",
+            return string.Format("CASE WHEN {0} IS NOT NULL THEN {0} ELSE {1}' ' END AS {0}",
                 columnName, itemsToReplaceNull.Contains(columnName.ToUpper()) ? "N" : "");
-            return rst;
         }
 
         public virtual string GetAnalysisQuery(Analysis analysis)
@@ -666,8 +664,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
 
         public virtual string GetDimensionValuesQuery(Dimension dimension)
         {
-            string query = DimensionValueString;
-            return string.Format(query, dimension.FieldName, dimension.DashboardViewDefinition.TableName);
+            return string.Format(DimensionValueString, dimension.FieldName, dimension.DashboardViewDefinition.TableName);
         }
         
         #endregion
