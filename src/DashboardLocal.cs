@@ -158,7 +158,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     Observer.PostGetChartDataSet(session, chart);
                 Logging.Log.TraceOut(ServiceLoggingCategory, sw);
             }
-            catch (BaseException ex)
+            catch (BaseException)
             {
                 throw;
             }
@@ -182,7 +182,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     Observer.PostGetChartDataSet(session, timeSlice, timeDimension, tableName, query);
                 Logging.Log.TraceOut(ServiceLoggingCategory, sw);
             }
-            catch (BaseException ex)
+            catch (BaseException)
             {
                 throw;
             }
@@ -206,7 +206,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     Observer.PostGetAnalysisDataSet(session, analysis);
                 Logging.Log.TraceOut(ServiceLoggingCategory, sw);
             }
-            catch (BaseException ex)
+            catch (BaseException)
             {
                 throw;
             }
@@ -230,7 +230,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     Observer.PostGetDrillAcrossDataSet(session, tableName, primaryKey, ids);
                 Logging.Log.TraceOut(ServiceLoggingCategory, sw);
             }
-            catch (BaseException ex)
+            catch (BaseException)
             {
                 throw;
             }
@@ -254,7 +254,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     Observer.PostGetChartViews(session, technicianId);
                 Logging.Log.TraceOut(ServiceLoggingCategory, sw);
             }
-            catch (BaseException ex)
+            catch (BaseException)
             {
                 throw;
             }
@@ -278,7 +278,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     Observer.PostGetChartView(session, id);
                 Logging.Log.TraceOut(ServiceLoggingCategory, sw);
             }
-            catch (BaseException ex)
+            catch (BaseException)
             {
                 throw;
             }
@@ -302,7 +302,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     Observer.PostGetDashboardViewDefinition(dashboardViewName);
                 Logging.Log.TraceOut(ServiceLoggingCategory, sw);
             }
-            catch (BaseException ex)
+            catch (BaseException)
             {
                 throw;
             }
@@ -326,7 +326,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     Observer.PostGetTimeSlices();
                 Logging.Log.TraceOut(ServiceLoggingCategory, sw);
             }
-            catch (BaseException ex)
+            catch (BaseException)
             {
                 throw;
             }
@@ -349,7 +349,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     Observer.PostRecalcDataMart(session, recalcThresholdInMinutes);
                 Logging.Log.TraceOut(ServiceLoggingCategory, sw);
             }
-            catch (BaseException ex)
+            catch (BaseException)
             {
                 throw;
             }
@@ -371,7 +371,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     Observer.PostLoadValuesForDimension(session, dimension);
                 Logging.Log.TraceOut(ServiceLoggingCategory, sw);
             }
-            catch (BaseException ex)
+            catch (BaseException)
             {
                 throw;
             }
@@ -393,7 +393,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     Observer.PostLoadDashboardViewDefinitions();
                 Logging.Log.TraceOut(ServiceLoggingCategory, sw);
             }
-            catch (BaseException ex)
+            catch (BaseException)
             {
                 throw;
             }
@@ -457,7 +457,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                 // its delegators ( if any )
                 this.InitializeInterceptorInstance();
             }
-            catch (BaseException ex)
+            catch (BaseException)
             {
                 throw;
             }
@@ -589,7 +589,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                     _interceptor.OnRegister();
                 }
             }
-            catch (BaseException ex)
+            catch (BaseException)
             {
                 throw;
             }
@@ -692,7 +692,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                             _interceptorClassInitialized = true;
 
                         }
-                        catch (BaseException ex)
+                        catch (BaseException)
                         {
                             throw;
                         }
