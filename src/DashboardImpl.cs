@@ -32,7 +32,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
     private const int DataMartCommandTimeout = 10800; //3 hours
 
     private object _viewDefinitionLoadLock = new object();
-    private const string TechnicicanField = "respons";
+    private const string TechnicianField = "respons";
     private const string TechnicianSelf = "<self>";
 
     private const string SystemChartView = "System";
@@ -432,7 +432,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
 
         // TM-10239: dimensions values with 'self' shouldn't display the name
         // TM-12409: Applying the fix for Live Dashboard too
-        if (String.Compare(dimension.FieldName, TechnicicanField, true) == 0)
+        if (String.Compare(dimension.FieldName, TechnicianField, true) == 0)
           dimension.Values.Add(GetLocalizedViewAttribute(DimensionLocalizationKey, dimension.DashboardViewDefinition, TechnicianSelf));
       }
       catch (DashboardException)

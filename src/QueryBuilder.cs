@@ -413,7 +413,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
                 string fieldAlias = chart.FirstGrouping.DashboardViewDefinition.TimeSliceDimension.FieldName;
                 TimeSlice timeSlice = chart.TimePeriod.EnumTimeSlice;
                 StringBuilder timeFilter = new StringBuilder(string.Empty);
-                timeFilter.Append(GetTimeFitlerAlias(fieldAlias, timeSlice));
+                timeFilter.Append(GetTimeFilterAlias(fieldAlias, timeSlice));
 
                 if (timeFilter.Length > 0)
                 {
@@ -532,7 +532,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
             return timeFilter.ToString();           
         }
 
-        private string GetTimeFitlerAlias(string fieldName, TimeSlice timeSlice)
+        private string GetTimeFilterAlias(string fieldName, TimeSlice timeSlice)
         {
             return
                 string.Format("{0} = {1}", fieldName, timeSlice);
@@ -555,13 +555,13 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
 
             StringBuilder redefinedQuery = new StringBuilder(query);
 
-            if (query.IndexOf(GetTimeFitlerAlias(fieldName, timeSlice), StringComparison.CurrentCultureIgnoreCase) == -1)
+            if (query.IndexOf(GetTimeFilterAlias(fieldName, timeSlice), StringComparison.CurrentCultureIgnoreCase) == -1)
             {
                 string[] timeSliceArray = Enum.GetNames(typeof(TimeSlice));
                 foreach (string timeSliceString in timeSliceArray)
                 {
                     TimeSlice candidate = (TimeSlice)Enum.Parse(typeof(TimeSlice), timeSliceString, true);
-                    int queryIndex = query.IndexOf(GetTimeFitlerAlias(fieldName, candidate), StringComparison.CurrentCultureIgnoreCase);
+                    int queryIndex = query.IndexOf(GetTimeFilterAlias(fieldName, candidate), StringComparison.CurrentCultureIgnoreCase);
 
                     if (queryIndex > -1)
                     {
@@ -634,7 +634,7 @@ namespace BrariVan.Business.Dashboard.DashboardImpl
             }
 
             string replacedQuery = redefinedQuery.ToString();
-            string oldString = GetTimeFitlerAlias(fieldName, timeSlice);
+            string oldString = GetTimeFilterAlias(fieldName, timeSlice);
 
             replacedQuery = ReplaceCaseInsensitive(replacedQuery, oldString, timeFilter.ToString());
 
